@@ -1,0 +1,125 @@
+using Microsoft.Extensions.Logging;
+using soldetec;
+
+namespace HardwareAccess
+{
+  /// <summary>
+  /// Receives terminal callbacks; only requests on the ECR channel are answered, anything else
+  /// leaves the response empty.
+  /// </summary>
+  internal class PosPrintListener : TLVCallbackServerCs
+  {
+    private const int EcrTlvChannel = 2;
+    private const ushort OperationTag = 0xA000;
+    private const ushort FunctionTag = 0xA005;
+    private const ushort TimeoutTag = 0xA006;
+    private const ushort ResultTag = 0xB00D;
+
+    private readonly ILogger _logger;
+    private bool requestReceived = false;
+    private int extendToSec = 0;
+    private bool txnDone = false;
+    private OnUiMessage? uiMessage = null;
+
+    public PosPrintListener(ILogger logger)
+    {
+      _logger = logger;
+    }
+
+    public override void onError(int errCode)
+    {
+    }
+
+    public void writeText(string text)
+    {
+      if (uiMessage != null)
+        uiMessage.writeText(text);
+    }
+
+    public override void onResponse(TLVContainerCs request, TLVContainerCs response, int channelId)
+    {
+      writeText("onResponse: received:");
+      TLVContainerPrinting.printContainer(_logger, request, uiMessage);
+      // Requests on other channels are logged but get no result tag and change no state.
+      if (EcrTlvChannel == channelId)
+      {
+        string? operation = request.getString(OperationTag);
+
+        if (operation == null)
+        {
+          writeText("Invalid operation");
+          // Result 2 marks a rejected request; 0 below marks acceptance.
+          response.add(ResultTag, 2);
+          return;
+        }
+
+        writeText("Operation " + operation);
+        // A TrxInfo request only updates the extension time; every other operation counts as the
+        // end of the transaction.
+        if (operation.Equals(EcrConstantsCs.TrxInfo))
+        {
+          int? function = request.getInt32(FunctionTag);
+          if (!function.HasValue)
+          {
+            writeText("Invalid function");
+            response.add(ResultTag, 2);
+          }
+
+          string? timeout = request.getString(TimeoutTag);
+          if (timeout == null)
+          {
+            writeText("Invalid timeout value");
+            response.add(ResultTag, 2);
+            return;
+          }
+
+          try
+          {
+            // The timeout arrives as text, e.g. "30" sets the extension to 30 seconds; a
+            // non-numeric value keeps the previous extension.
+            int extendTo = Int32.Parse(timeout);
+            this.extendToSec = extendTo;
+          }
+          catch (FormatException)
+          {
+            writeText($"Unable to parse timeout value '{timeout}'");
+            response.add(ResultTag, 2);
+          }
+        }
+        else
+        {
+          response.add(ResultTag, 0);
+          txnDone = true;
+        }
+      }
+    }
+
+    public bool isRequest()
+    {
+      return requestReceived;
+    }
+
+    public bool isTxnDone()
+    {
+      return txnDone;
+    }
+
+    /// <summary>
+    /// Nothing in this class sets the flag to true, so isRequest reports false unless it is set
+    /// elsewhere.
+    /// </summary>
+    public void resetRequestReceived()
+    {
+      if (requestReceived)
+      {
+        requestReceived = false;
+      }
+    }
+
+    public int getExtendTo()
+    {
+      return extendToSec;
+    }
+
+  }
+}

@@ -1,0 +1,93 @@
+using Microsoft.Extensions.Logging;
+using soldetec;
+using System.Text;
+
+
+namespace HardwareAccess
+{
+  internal class TLVContainerPrinting
+  {
+    /// <summary>
+    /// Logs a fixed set of tags twice, first as hex with a printable-ASCII view, then decoded as
+    /// UTF-8; absent tags log an empty line.
+    /// </summary>
+    public static void printContainer(ILogger logger, TLVContainerCs container, OnUiMessage? uiMessage)
+    {
+      logger.LogInformation(tagDataToHexStr(container, 0xA000));
+      logger.LogInformation(tagDataToHexStr(container, 0xA001));
+      logger.LogInformation(tagDataToHexStr(container, 0xA002));
+      logger.LogInformation(tagDataToHexStr(container, 0xA003));
+      logger.LogInformation(tagDataToHexStr(container, 0xA004));
+      logger.LogInformation(tagDataToHexStr(container, 0xA00C));
+      logger.LogInformation(tagDataToHexStr(container, 0xA005));
+      logger.LogInformation(tagDataToHexStr(container, 0xA006));
+      logger.LogInformation(tagDataToHexStr(container, 0xA009));
+      logger.LogInformation(tagDataToHexStr(container, 0xA00A));
+      logger.LogInformation(tagDataToHexStr(container, 0xA00B));
+      // The hex pass includes result tag B00D, which the UTF-8 pass does not.
+      logger.LogInformation(tagDataToHexStr(container, 0xB00D));
+      logger.LogInformation(tagDataToHexStr(container, 0xA00D));
+
+      logger.LogInformation("-----------");
+
+      logger.LogInformation(tagDataToUtf8Str(container, 0xA000));
+      logger.LogInformation(tagDataToUtf8Str(container, 0xA001));
+      logger.LogInformation(tagDataToUtf8Str(container, 0xA002));
+      logger.LogInformation(tagDataToUtf8Str(container, 0xA003));
+      logger.LogInformation(tagDataToUtf8Str(container, 0xA004));
+      logger.LogInformation(tagDataToUtf8Str(container, 0xA00C));
+      logger.LogInformation(tagDataToUtf8Str(container, 0xA005));
+      logger.LogInformation(tagDataToUtf8Str(container, 0xA006));
+      // A007 and A008 appear only in the UTF-8 pass.
+      logger.LogInformation(tagDataToUtf8Str(container, 0xA007));
+      logger.LogInformation(tagDataToUtf8Str(container, 0xA008));
+    }
+
+    private static string tagDataToHexStr(TLVContainerCs container, ushort tag)
+    {
+      var data = container.get(tag);
+      if (data != null)
+      {
+        // Capacity allows about five characters per byte ("0x41 ") plus room for the header.
+        StringBuilder sb = new StringBuilder(100 + data.Length * 5);
+        sb.AppendFormat("Tag:{0:x4} ", tag);
+        // Length is printed in hex, so 16 bytes shows as "Len:10".
+        sb.AppendFormat("Len:{0:x1} ", data.Length);
+        sb.Append("Data:");
+        foreach (byte b in data)
+          sb.AppendFormat("0x{0:x2} ", b);
+        sb.Append(" | ");
+        foreach (byte b in data)
+        {
+          // Bytes outside printable ASCII 0x20..0x7E show as '.', e.g. 0x41 0x0A gives "A.".
+          if (b >= 0x20 && b <= 0x7e)
+            sb.Append((char)b);
+          else
+            sb.Append(".");
+        }
+        return sb.ToString();
+      }
+      // An empty string is still passed to the logger, producing a blank entry.
+      return "";
+    }
+
+    private static string tagDataToUtf8Str(TLVContainerCs container, ushort tag)
+    {
+      var data = container.get(tag);
+      if (data != null)
+      {
+        // Invalid UTF-8 sequences become replacement characters rather than throwing.
+        string tmp = Encoding.UTF8.GetString(data);
+        StringBuilder sb = new StringBuilder(100 + tmp.Length);
+        sb.AppendFormat("Tag:{0:x4} ", tag);
+        // Len is the byte count, which can exceed the decoded character count for multi-byte text.
+        sb.AppendFormat("Len:{0:x1} ", data.Length);
+        sb.Append("Data:");
+        sb.Append(tmp);
+        sb.AppendLine();
+        return sb.ToString();
+      }
+      return "";
+    }
+  }
+}

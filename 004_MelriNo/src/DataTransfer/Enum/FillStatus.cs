@@ -1,0 +1,10 @@
+namespace MelriNo.DataTransfer.Enum
+{
+    public enum FillStatus
+    {
+        Unknown,
+        Normal,
+        Almost,
+        Full
+    }
+}

@@ -1,0 +1,9 @@
+namespace MelriNo.DataTransfer.Enum
+{
+    public enum PresenceState
+    {
+        Undefined,
+        Present,
+        Absent
+    }
+}

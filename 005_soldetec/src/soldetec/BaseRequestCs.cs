@@ -1,0 +1,68 @@
+using System;
+
+namespace soldetec
+{
+    /// <summary>
+    /// Base for request wrappers; the native request pointer starts null and is filled in by
+    /// derived types.
+    /// </summary>
+    public abstract unsafe class BaseRequestCs : IDisposable
+    {
+        protected unsafe BaseRequest* request;
+
+        /// <summary>
+        /// Returns 0 when no native request is attached, which reads the same as a real CRN of
+        /// zero.
+        /// </summary>
+        public long getCrn()
+        {
+            long result;
+            if (request != null)
+            {
+                long num = request->getCrn();
+                GC.KeepAlive(this);
+                result = num;
+            }
+            else
+            {
+                GC.KeepAlive(this);
+                result = 0L;
+            }
+            return result;
+        }
+
+        private void deleteRequest()
+        {
+            if (request != null)
+            {
+                BaseRequest* baseRequest = request;
+                if (baseRequest != null)
+                {
+                    baseRequest->destroy(1u);
+                }
+            }
+            GC.KeepAlive(this);
+        }
+
+        internal unsafe BaseRequestCs() {
+            request = null;
+        }
+
+        /// <summary>
+        /// Native memory is released only when disposing is true.
+        /// </summary>
+        protected virtual void Dispose(bool disposing)
+        {
+            if (disposing)
+            {
+                deleteRequest();
+            }
+        }
+        public void Dispose()
+        {
+            Dispose(true);
+            GC.SuppressFinalize(this);
+            GC.KeepAlive(this);
+        }
+    }
+}

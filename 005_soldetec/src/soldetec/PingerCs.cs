@@ -1,0 +1,206 @@
+namespace soldetec
+{
+    using System;
+    using System.Runtime.InteropServices;
+
+    public partial class PingerCs : IDisposable
+    {
+        /// <summary>
+        /// Raw pointer to the native pinger; every member checks it for zero first and falls back
+        /// to a default instead of dereferencing it.
+        /// </summary>
+        private unsafe Pinger* pinger;
+
+        /// <summary>
+        /// Returns the native result, or -1 when no native pinger exists, so callers can tell a
+        /// missing pinger from a native status.
+        /// </summary>
+        public unsafe int setDisconnectCallBack(DisconnectCallbackCs callback)
+        {
+            int returnValue;
+            if ((IntPtr)pinger != IntPtr.Zero)
+            {
+                int result = (pinger->setDisconnectCallBack(callback.getDisconnectCallback()));
+                // Keeps this wrapper alive until the native call has returned, so finalization
+                // cannot release the pinger mid-call.
+                GC.KeepAlive(this);
+                returnValue = result;
+                return returnValue;
+            }
+            else
+            {
+                GC.KeepAlive(this);
+                returnValue = -1;
+                return returnValue;
+            }
+        }
+
+        /// <summary>
+        /// Marshalled as a one-byte bool to match the native bool width.
+        /// </summary>
+        [return: MarshalAs(UnmanagedType.U1)]
+        public unsafe bool checkPingTime()
+        {
+            bool returnValue;
+            if ((IntPtr)pinger != IntPtr.Zero)
+            {
+                // Calls updateLastPingTime and returns its result; with no native pinger the
+                // answer is false.
+                bool result = (pinger->updateLastPingTime());
+                GC.KeepAlive(this);
+                returnValue = result;
+                return returnValue;
+            }
+            else
+            {
+                GC.KeepAlive(this);
+                returnValue = false;
+                return returnValue;
+            }
+        }
+
+        /// <summary>
+        /// The time argument is never passed on; the native pinger takes the update without it.
+        /// </summary>
+        public unsafe void updateLastPingTime(int time)
+        {
+            if ((IntPtr)pinger != IntPtr.Zero)
+            {
+                pinger->updateLastPingTime();
+            }
+            GC.KeepAlive(this);
+        }
+
+        /// <summary>
+        /// Returns -1 when there is no native pinger, a value distinct from any elapsed time the
+        /// native side reports.
+        /// </summary>
+        public unsafe int getLastPingTime()
+        {
+            int returnValue;
+            if ((IntPtr)pinger != IntPtr.Zero)
+            {
+                int result = (pinger->getLastPingTime());
+                GC.KeepAlive(this);
+                returnValue = result;
+                return returnValue;
+            }
+            else
+            {
+                GC.KeepAlive(this);
+                returnValue = -1;
+                return returnValue;
+            }
+        }
+
+        public unsafe void enablePing([MarshalAs(UnmanagedType.U1)] bool flag)
+        {
+            if ((IntPtr)pinger != IntPtr.Zero)
+            {
+                pinger->enablePing(flag);
+            }
+            GC.KeepAlive(this);
+        }
+
+        [return: MarshalAs(UnmanagedType.U1)]
+        public unsafe bool getPingStatus()
+        {
+            bool returnValue;
+            if ((IntPtr)pinger != IntPtr.Zero)
+            {
+                bool result = (pinger->getPingStatus());
+                GC.KeepAlive(this);
+                returnValue = result;
+                return returnValue;
+            }
+            else
+            {
+                GC.KeepAlive(this);
+                returnValue = false;
+                return returnValue;
+            }
+        }
+
+        /// <summary>
+        /// False when the native pinger is absent, so a missing pinger reads as disconnected.
+        /// </summary>
+        [return: MarshalAs(UnmanagedType.U1)]
+        public unsafe bool getIsConnectedAny()
+        {
+            bool returnValue;
+            if ((IntPtr)pinger != IntPtr.Zero)
+            {
+                bool result = (pinger->getIsConnectedAny());
+                GC.KeepAlive(this);
+                returnValue = result;
+                return returnValue;
+            }
+            else
+            {
+                GC.KeepAlive(this);
+                returnValue = false;
+                return returnValue;
+            }
+        }
+
+        /// <summary>
+        /// Sends one ping through the native pinger; does nothing when the pointer is zero.
+        /// </summary>
+        public unsafe void execute()
+        {
+            if ((IntPtr)pinger != IntPtr.Zero)
+            {
+                pinger->ping();
+            }
+            GC.KeepAlive(this);
+        }
+
+        /// <summary>
+        /// -1 means no native pinger, not a timeout value.
+        /// </summary>
+        public unsafe int getPingTimeout()
+        {
+            int returnValue;
+            if ((IntPtr)pinger != IntPtr.Zero)
+            {
+                int result = (pinger->getPingTimeout());
+                GC.KeepAlive(this);
+                returnValue = result;
+                return returnValue;
+            }
+            else
+            {
+                GC.KeepAlive(this);
+                returnValue = -1;
+                return returnValue;
+            }
+        }
+
+        public unsafe void setPingTimeout(int timeout)
+        {
+            if ((IntPtr)pinger != IntPtr.Zero)
+            {
+                pinger->setPingTimeout(timeout);
+            }
+            GC.KeepAlive(this);
+        }
+        /// <summary>
+        /// Only the disposing path runs Dtor; a finalizer call with false releases nothing here.
+        /// </summary>
+        virtual protected void Dispose([MarshalAs(UnmanagedType.U1)] bool A_0)
+        {
+            if (A_0)
+            {
+                Dtor();
+            }
+        }
+        public void Dispose()
+        {
+            Dispose(true);
+            // Suppresses finalization after the explicit release, so cleanup is not attempted
+            // twice.
+            GC.SuppressFinalize(this);
+            GC.KeepAlive(this);
+        }
+        }
+}

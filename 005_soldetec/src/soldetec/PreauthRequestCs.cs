@@ -1,0 +1,52 @@
+namespace soldetec
+{
+    using System;
+
+    /// <summary>
+    /// Preauthorization request view over the base request's native pointer, cast to
+    /// PreauthRequest.
+    /// </summary>
+    public class PreauthRequestCs : BaseRequestCs
+    {
+        public unsafe long getAmount()
+        {
+            long returnValue;
+
+            // With a zero request pointer the amount reads as 0 and the currency as 0, which a
+            // caller cannot tell apart from real zeros.
+            if ((IntPtr)request != IntPtr.Zero)
+            {
+                long result = (((PreauthRequest*)request)->getAmount());
+                GC.KeepAlive(this);
+                returnValue = result;
+                return returnValue;
+            }
+            else
+            {
+                GC.KeepAlive(this);
+                returnValue = 0L;
+                return returnValue;
+            }
+
+        }
+
+        public unsafe uint getCurrency()
+        {
+            uint returnValue;
+
+            if ((IntPtr)request != IntPtr.Zero)
+            {
+                uint result = (((PreauthRequest*)request)->getCurrency());
+                GC.KeepAlive(this);
+                returnValue = result;
+                return returnValue;
+            }
+            else
+            {
+                GC.KeepAlive(this);
+                returnValue = 0U;
+                return returnValue;
+            }
+        }
+    }
+}

@@ -1,0 +1,34 @@
+namespace soldetec
+{
+    using System;
+
+    /// <summary>
+    /// Settlement response view; it exposes only the receipt, null when either the response or its
+    /// text is null.
+    /// </summary>
+    public class SettleResponseCs : BaseResponseCs
+    {
+        public unsafe string getReceipt()
+        {
+            string s;
+            if (response != null)
+            {
+                sbyte* cont = ((SettleResponse*)response)->getReceipt();
+                string result;
+                if (cont == null)
+                {
+                    result = (string)null;
+                }
+                else
+                {
+                    GC.KeepAlive(this);
+                    result = new string((sbyte*)cont);
+                }
+                s = result;
+            }
+            else
+                s = null;
+            return s;
+        }
+    }
+}
