@@ -47,10 +47,10 @@ namespace MelviTec
         static MelviTecDevelopment()
         {
             var mydir = Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName);
-            PrintPdfFilePath = Path.Combine(mydir, "Content\\Lorem_ipsum.pdf");
-            ScanDocFilePath = Path.Combine(mydir, "Content\\DocumentScan.jpg");
-            ScanCardFilePath = Path.Combine(mydir, "Content\\Wikipedia-RomaniaIdentityCard.png");
-            ReadSignFilePath = Path.Combine(mydir, "Content\\JaneDoeSignature.png");
+            PrintPdfFilePath = Path.Combine(mydir, "Content", "Lorem_ipsum.pdf");
+            ScanDocFilePath = Path.Combine(mydir, "Content", "DocumentScan.jpg");
+            ScanCardFilePath = Path.Combine(mydir, "Content", "Wikipedia-RomaniaIdentityCard.png");
+            ReadSignFilePath = Path.Combine(mydir, "Content", "JaneDoeSignature.png");
         }
 
         public MelviTecDevelopment(ILogger<MelviTecDevelopment> logger)

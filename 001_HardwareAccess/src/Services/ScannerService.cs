@@ -62,9 +62,9 @@ namespace HardwareAccess.Services
           Directory = scanDirectory
         }));
       };
-      // A failed connection completes the wait with no error set, so the caller receives an empty
-      // page array.
+      // A failed connection ends the scan with an error.
       tcpClient.ConnectErrorEvent += (s, e) => { 
+        errorMessage = "Could not connect to the scanning service.";
         logger.LogDebug("TCPClient ConnectErrorEvent"); 
         scanCompletedEvent.Set();
       };
@@ -85,10 +85,10 @@ namespace HardwareAccess.Services
 
               // A page is kept only if its file really exists in the scan folder; front and back
               // are each checked on their own.
-              if (!string.IsNullOrEmpty(pageScannedMessage.ImageFront) && System.IO.File.Exists(scanDirectory + "\\" + pageScannedMessage.ImageFront))
+              if (!string.IsNullOrEmpty(pageScannedMessage.ImageFront) && System.IO.File.Exists(Path.Combine(scanDirectory, pageScannedMessage.ImageFront)))
                 scanSheetPages.Add(pageScannedMessage.ImageFront);
               
-              if (!string.IsNullOrEmpty(pageScannedMessage.ImageBack) && System.IO.File.Exists(scanDirectory + "\\" + pageScannedMessage.ImageBack))
+              if (!string.IsNullOrEmpty(pageScannedMessage.ImageBack) && System.IO.File.Exists(Path.Combine(scanDirectory, pageScannedMessage.ImageBack)))
                 scanSheetPages.Add(pageScannedMessage.ImageBack);
 
               break;
@@ -150,7 +150,7 @@ namespace HardwareAccess.Services
           fileScans[index++] = new FileScan
           {
             FileName = scanSheetPage,
-            Content = File.ReadAllBytes(scanDirectory + "\\" + scanSheetPage)
+            Content = File.ReadAllBytes(Path.Combine(scanDirectory, scanSheetPage))
           };
         }
 

@@ -1,15 +1,19 @@
+using MelriNo.DataTransfer.Enum;
+
 namespace MelriNo.DataTransfer
 {
     public class ApiResult
     {
-        public bool IsSuccess { get; set; }
-        public string? ErrorMessage { get; set; }
+        public ApiResultStatus Status { get; set; }
+        public string? StatusMessage { get; set; }
+        public int ErrorCode { get; set; }
     }
 
     public class ApiResult<T>
     {
-        public bool IsSuccess { get; set; }
+        public ApiResultStatus Status { get; set; }
         public T? Data { get; set; }
-        public string? ErrorMessage { get; set; }
+        public string? StatusMessage { get; set; }
+        public int ErrorCode { get; set; }
     }
 }

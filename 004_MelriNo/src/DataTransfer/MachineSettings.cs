@@ -12,6 +12,7 @@ namespace MelriNo.DataTransfer
         public DeviceConfiguration DeviceConfiguration { get; set; }
         public ComPortSettings ComPortSettings { get; set; }
         public string MachineStatusCron { get; set; }
+        public string ScanServerPath { get; set; }
         public CmsSettings CmsSettings { get; set; }
     }
 

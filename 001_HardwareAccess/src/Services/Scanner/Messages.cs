@@ -3,6 +3,23 @@ using Newtonsoft.Json;
 
 namespace HardwareAccess.Services.Scanner
 {
+    public enum MessageType
+    {
+        ScanDocument,
+        ScanIdentityDocument,
+        PageScanned,
+        ScanError,
+        FeederEmptyError,
+        ScanFinished
+    }
+
+    public enum ScanType
+    {
+        Invalid,
+        Document,
+        IdentityCard
+    }
+
     /// <summary>
     /// JSON messages exchanged with the scanner service. MessageType tells the receiver which
     /// subclass to deserialize.

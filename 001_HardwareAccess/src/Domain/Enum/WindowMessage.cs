@@ -1,0 +1,9 @@
+namespace HardwareAccess.Domain.Enum
+{
+    public enum WindowMessage
+    {
+        CloseWindow,
+        ButtonOk,
+        ButtonCancel
+    }
+}

@@ -1,0 +1,8 @@
+namespace MelriNo.DataTransfer.Enum
+{
+    public enum ApiResultStatus
+    {
+        Success,
+        Error
+    }
+}
