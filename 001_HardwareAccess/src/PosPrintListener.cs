@@ -79,6 +79,7 @@ namespace HardwareAccess
             // non-numeric value keeps the previous extension.
             int extendTo = Int32.Parse(timeout);
             this.extendToSec = extendTo;
+            requestReceived = true;
           }
           catch (FormatException)
           {
@@ -105,8 +106,7 @@ namespace HardwareAccess
     }
 
     /// <summary>
-    /// Nothing in this class sets the flag to true, so isRequest reports false unless it is set
-    /// elsewhere.
+    /// Clears the flag an INFO request with a valid timeout raises.
     /// </summary>
     public void resetRequestReceived()
     {

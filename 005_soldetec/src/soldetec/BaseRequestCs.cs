@@ -31,6 +31,17 @@ namespace soldetec
             return result;
         }
 
+        /// <summary>
+        /// Returns a new container with the request's tags (A000 operation, A001 CRN, A002 amount,
+        /// A003 currency); an empty one when no native request is attached.
+        /// </summary>
+        public TLVContainerCs encode()
+        {
+            TLVContainerCs result = (request != null) ? new TLVContainerCs(request->encode()) : new TLVContainerCs();
+            GC.KeepAlive(this);
+            return result;
+        }
+
         private void deleteRequest()
         {
             if (request != null)

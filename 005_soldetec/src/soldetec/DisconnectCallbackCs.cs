@@ -17,6 +17,14 @@ namespace soldetec
             finalizeCallback();
         }
 
+        private void finalizeCallback()
+        {
+            if (disconnectCallback != null) {
+                disconnectCallback->destroy(1u);
+                disconnectCallback = null;
+            }
+        }
+
         internal unsafe DisconnectCallback* getDisconnectCallback()
         {
             DisconnectCallback* result = disconnectCallback;

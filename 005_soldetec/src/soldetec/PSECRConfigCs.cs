@@ -16,6 +16,18 @@ namespace soldetec
         public PSECRConfigCs(int uuid,String comName): this(uuid, comName, 115200, 8, "N", 1) {
         }
 
+        public PSECRConfigCs(int uuid, String comName, int speed, int dataBits, String parity, int stopBits) {
+            config = PSECRConfig.create(uuid, comName, speed, dataBits, parity, stopBits);
+        }
+
+        private void deleteConfig() {
+            if (!(null == config)) {
+                config->destroy(1u);
+                config = null;
+            }
+            GC.KeepAlive(this);
+        }
+
         public int getUuid() {
             int result;
             if (!(null == config)) {
@@ -50,16 +62,13 @@ namespace soldetec
             return result;
         }
 
-        /// <summary>
-        /// Reads getMode, not a data-bits field, so it returns exactly what getMode returns.
-        /// </summary>
         public int getDataBits() {
             int result;
             if (!(null == config)) {
                 unsafe{
-                    int getMode = config->getMode();
+                    int getDataBits = config->getDataBits();
                     GC.KeepAlive(this);
-                    result = getMode;
+                    result = getDataBits;
                 }
             }
             else {

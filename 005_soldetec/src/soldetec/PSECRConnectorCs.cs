@@ -10,6 +10,22 @@ namespace soldetec
         unsafe private PSECRConnector* psEcrConnector;
 
         /// <summary>
+        /// The connector keeps a pointer to the native config, so config must outlive it.
+        /// </summary>
+        public PSECRConnectorCs(PSECRConfigCs config) {
+            psEcrConnector = PSECRConnector.create(config.getConfig());
+            GC.KeepAlive(config);
+        }
+
+        private void deleteConnector() {
+            if (!(null == psEcrConnector)) {
+                psEcrConnector->destroy(1u);
+                psEcrConnector = null;
+            }
+            GC.KeepAlive(this);
+        }
+
+        /// <summary>
         /// Returns -1 when there is no native connector; other values come from the native open.
         /// </summary>
         public int open() {

@@ -11,6 +11,22 @@ namespace soldetec
         /// </summary>
         private unsafe Pinger* pinger;
 
+        public unsafe PingerCs(PSECRConnectorCs connector)
+        {
+            pinger = Pinger.create(connector.getPsEcrConnector());
+            GC.KeepAlive(connector);
+        }
+
+        private unsafe void Dtor()
+        {
+            if ((IntPtr)pinger != IntPtr.Zero)
+            {
+                pinger->destroy(1u);
+                pinger = null;
+            }
+            GC.KeepAlive(this);
+        }
+
         /// <summary>
         /// Returns the native result, or -1 when no native pinger exists, so callers can tell a
         /// missing pinger from a native status.

@@ -7,6 +7,11 @@ namespace soldetec
     /// </summary>
     public class SaleRequestCs : BaseRequestCs
     {
+        public unsafe SaleRequestCs(long amount, long crn, uint currency)
+        {
+            request = (BaseRequest*)SaleRequest.create(amount, crn, currency);
+        }
+
         public unsafe long getAmount()
         {
             long s;

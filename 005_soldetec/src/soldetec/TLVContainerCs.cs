@@ -9,6 +9,20 @@ namespace soldetec
     public unsafe class TLVContainerCs : IDisposable
     {
         unsafe private TLVContainer* tlvContainer;
+
+        public TLVContainerCs()
+        {
+            tlvContainer = TLVContainer.create();
+        }
+
+        /// <summary>
+        /// Wraps a container owned by the caller; Dispose would destroy it.
+        /// </summary>
+        internal TLVContainerCs(TLVContainer* container)
+        {
+            tlvContainer = container;
+        }
+
         private void deleteTlvContainer()
         {
             if (tlvContainer != null) {
@@ -80,6 +94,60 @@ namespace soldetec
             }
             GC.KeepAlive(this);
         }
+        /// <summary>
+        /// Returns a copy of the value bytes, or null when the tag is absent.
+        /// </summary>
+        public byte[]? get(UInt16 tag)
+        {
+            byte[]? result = null;
+            if (tlvContainer != null) {
+                result = tlvContainer->get(tag);
+            }
+            GC.KeepAlive(this);
+            return result;
+        }
+
+        /// <summary>
+        /// The value decoded as UTF-8, or null when the tag is absent.
+        /// </summary>
+        public String? getString(UInt16 tag)
+        {
+            String? result = null;
+            if (tlvContainer != null) {
+                result = tlvContainer->getString(tag);
+            }
+            GC.KeepAlive(this);
+            return result;
+        }
+
+        /// <summary>
+        /// The value read as a big-endian number of 1 to 8 bytes, or null when the tag is absent or
+        /// has another length.
+        /// </summary>
+        public Int32? getInt32(UInt16 tag)
+        {
+            long value;
+            Int32? result = null;
+            if (tlvContainer != null && tlvContainer->getInt64(tag, &value)) {
+                result = (Int32)value;
+            }
+            GC.KeepAlive(this);
+            return result;
+        }
+
+        /// <summary>
+        /// As getInt32, but 0 when the tag is absent.
+        /// </summary>
+        public long getInt64(UInt16 tag)
+        {
+            long value = 0L;
+            if (tlvContainer != null) {
+                tlvContainer->getInt64(tag, &value);
+            }
+            GC.KeepAlive(this);
+            return value;
+        }
+
         public void clear()
         {
             if (tlvContainer != null) {

@@ -18,6 +18,15 @@ namespace soldetec
             finalizeCallback();
         }
 
+        private void finalizeCallback()
+        {
+            if (tlvCallbackclient != null)
+            {
+                tlvCallbackclient->destroy(1u);
+                tlvCallbackclient = null;
+            }
+        }
+
         internal unsafe TLVCallbackClient* getTlvCallbackClient()
         {
             TLVCallbackClient* result = tlvCallbackclient;
@@ -76,6 +85,15 @@ namespace soldetec
         private unsafe TLVCallbackServer* tlvCallbackServer;
 
         /// <summary>
+        /// Creates the native callback, which forwards the connector's calls to callOnResponse and
+        /// callOnError until Dispose.
+        /// </summary>
+        protected TLVCallbackServerCs()
+        {
+            tlvCallbackServer = TLVCallbackServer.create(this);
+        }
+
+        /// <summary>
         /// Both request and response arrive as new wrappers on every call.
         /// </summary>
         public abstract void onResponse(TLVContainerCs request, TLVContainerCs response, int channelId);
@@ -84,6 +102,15 @@ namespace soldetec
         private void destroyCallback()
         {
             finalizeCallback();
+        }
+
+        private void finalizeCallback()
+        {
+            if (tlvCallbackServer != null)
+            {
+                tlvCallbackServer->destroy(1u);
+                tlvCallbackServer = null;
+            }
         }
 
         internal unsafe TLVCallbackServer* getTlvCallbackServer()
