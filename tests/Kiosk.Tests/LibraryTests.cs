@@ -1,0 +1,55 @@
+using HardwareAccess.Domain;
+using HardwareAccess.Exceptions;
+using HardwareAccess.Services;
+using MelriNo.Services;
+using Microsoft.Extensions.Logging.Abstractions;
+using Xunit;
+
+namespace Kiosk.Tests
+{
+    /// <summary>
+    /// The jobs that rest on the OCR and signature pad libraries.
+    /// </summary>
+    public class LibraryTests
+    {
+        private const string TrainingData = "/usr/share/tesseract-ocr/5/tessdata";
+
+        [Fact]
+        public void Ocr_ReadsTheCardsMachineLines()
+        {
+            using var ocr = new IdentityCardOcrService(new ApplicationPaths(Repo.NewFolder()) { OcrTrainingData = TrainingData });
+            var card = ocr.RunOcrOnBase64Image(Convert.ToBase64String(CardImage.Make("CONSTANTINESCU", "ELENA", "6021217291963", "XZ", "000777")));
+            Assert.Equal("CONSTANTINESCU", card.FamilyName);
+            Assert.Equal("ELENA", card.OtherNames);
+            Assert.Equal("6021217291963", card.IdentityNumber);
+            Assert.True(card.IsIdentityNumberValid);
+            Assert.Equal("XZ", card.CardSeries);
+            Assert.Equal("000777", card.CardNumber);
+
+            var blank = Convert.ToBase64String(File.ReadAllBytes(Path.Combine(Repo.Root, "003_MelviTec", "Content", "JaneDoeSignature.png")));
+            var unread = Assert.Throws<SoftwareOperationException>(() => ocr.RunOcrOnBase64Image(blank));
+            Assert.Equal("Could not read Identity Card information.", unread.Message);
+
+            var missing = Assert.Throws<SoftwareOperationException>(() => new IdentityCardOcrService(new ApplicationPaths(Repo.NewFolder())));
+            Assert.Equal("Could not find OCR training data.", missing.Message);
+        }
+
+        [Fact]
+        public void Cnp_ChecksLengthCenturyAndChecksum()
+        {
+            Assert.True(IdentityCardOcrService.isCNPValid("1850415123459"));
+            Assert.False(IdentityCardOcrService.isCNPValid("1850415123458"));
+            Assert.False(IdentityCardOcrService.isCNPValid("185041512345"));
+            Assert.False(IdentityCardOcrService.isCNPValid("0850415123457"));
+            Assert.False(IdentityCardOcrService.isCNPValid(null));
+        }
+
+        [Fact]
+        public void SignaturePad_StaysIdleWithoutALicence()
+        {
+            var pad = new SignaturePadService(new ApplicationPaths(Repo.NewFolder()), NullLogger<SignaturePadService>.Instance);
+            pad.ActivatePadScreen();
+            Assert.False(pad.SignatureScriptIsRunning);
+        }
+    }
+}
