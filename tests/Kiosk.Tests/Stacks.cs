@@ -107,6 +107,7 @@ namespace Kiosk.Tests
         {
             _process.Kill(entireProcessTree: true);
             _process.WaitForExit();
+            Directory.Delete(RunDir, true);
         }
     }
 
@@ -202,6 +203,7 @@ namespace Kiosk.Tests
                 process.Kill();
                 process.WaitForExit();
             }
+            Directory.Delete(Folder, true);
         }
     }
 }
