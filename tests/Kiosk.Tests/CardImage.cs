@@ -12,15 +12,15 @@ namespace Kiosk.Tests
         {
             var nameLine = ("IDROU" + family + "<<" + given.Replace(' ', '<')).PadRight(36, '<');
             var numberLine = series + number + "<8ROU" + cnp.Substring(1, 6) + "8M31010151" + cnp.Substring(7, 6) + "4";
-            using var bitmap = new Bitmap(1200, 400);
+            using var bitmap = new Bitmap(1600, 480);
             using var graphics = Graphics.FromImage(bitmap);
             graphics.Clear(Color.White);
-            using var text = new Font("DejaVu Sans Mono", 24);
-            using var mrz = new Font("DejaVu Sans Mono", 28, FontStyle.Bold);
+            using var text = new Font("DejaVu Sans", 32, GraphicsUnit.Pixel);
+            using var mrz = new Font("DejaVu Serif", 44, GraphicsUnit.Pixel);
             graphics.DrawString("ROMANIA  CARTE DE IDENTITATE", text, Brushes.Black, 40, 30);
             graphics.DrawString($"Nume/Last name: {family}", text, Brushes.Black, 40, 110);
             graphics.DrawString(nameLine, mrz, Brushes.Black, 40, 220);
-            graphics.DrawString(numberLine, mrz, Brushes.Black, 40, 300);
+            graphics.DrawString(numberLine, mrz, Brushes.Black, 40, 308);
             using var png = new MemoryStream();
             bitmap.Save(png, ImageFormat.Png);
             return png.ToArray();

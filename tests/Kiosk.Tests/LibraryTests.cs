@@ -18,13 +18,13 @@ namespace Kiosk.Tests
         public void Ocr_ReadsTheCardsMachineLines()
         {
             using var ocr = new IdentityCardOcrService(new ApplicationPaths(Repo.NewFolder()) { OcrTrainingData = TrainingData });
-            var card = ocr.RunOcrOnBase64Image(Convert.ToBase64String(CardImage.Make("CONSTANTINESCU", "ELENA", "6021217291963", "XZ", "000777")));
-            Assert.Equal("CONSTANTINESCU", card.FamilyName);
-            Assert.Equal("ELENA", card.OtherNames);
-            Assert.Equal("6021217291963", card.IdentityNumber);
+            var card = ocr.RunOcrOnBase64Image(Convert.ToBase64String(CardImage.Make("POPESCU", "ION ANDREI", "1850312123457", "RX", "123456")));
+            Assert.Equal("POPESCU", card.FamilyName);
+            Assert.Equal("ION ANDREI", card.OtherNames);
+            Assert.Equal("1850312123457", card.IdentityNumber);
             Assert.True(card.IsIdentityNumberValid);
-            Assert.Equal("XZ", card.CardSeries);
-            Assert.Equal("000777", card.CardNumber);
+            Assert.Equal("RX", card.CardSeries);
+            Assert.Equal("123456", card.CardNumber);
 
             var blank = Convert.ToBase64String(File.ReadAllBytes(Path.Combine(Repo.Root, "003_MelviTec", "Content", "JaneDoeSignature.png")));
             var unread = Assert.Throws<SoftwareOperationException>(() => ocr.RunOcrOnBase64Image(blank));

@@ -117,13 +117,13 @@ namespace Kiosk.Tests
         [Fact]
         public async Task ScanIdentityCard_ReadsTheCard()
         {
-            File.WriteAllBytes(Path.Combine(_stack.Feeder, "card.png"), CardImage.Make("CONSTANTINESCU", "ELENA", "6021217291963", "XZ", "000777"));
+            File.WriteAllBytes(Path.Combine(_stack.Feeder, "card.png"), CardImage.Make("POPESCU", "ION ANDREI", "1850312123457", "RX", "123456"));
 
             var scan = await _stack.Post("Machine/ScanIdentityCard");
             AssertSuccess(scan);
             var card = scan.GetProperty("data").GetProperty("readInformation");
-            Assert.Equal("CONSTANTINESCU", card.GetProperty("familyName").GetString());
-            Assert.Equal("6021217291963", card.GetProperty("identityNumber").GetString());
+            Assert.Equal("POPESCU", card.GetProperty("familyName").GetString());
+            Assert.Equal("1850312123457", card.GetProperty("identityNumber").GetString());
             Assert.Equal("card.png", scan.GetProperty("data").GetProperty("fileScan").GetProperty("fileName").GetString());
         }
 
