@@ -63,6 +63,7 @@ namespace HardwareAccess
           {
             writeText("Invalid function");
             response.add(ResultTag, 2);
+            return;
           }
 
           string? timeout = request.getString(TimeoutTag);

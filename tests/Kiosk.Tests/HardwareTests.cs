@@ -1,8 +1,11 @@
+using System.Net;
+using System.Net.Sockets;
 using HardwareAccess.Domain;
 using HardwareAccess.Exceptions;
 using HardwareAccess.Services;
 using HardwareAccess.Services.Scanner;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging.Abstractions;
 using Xunit;
 
 namespace Kiosk.Tests
@@ -123,13 +126,48 @@ namespace Kiosk.Tests
     public class ScannerConnectionTests
     {
         /// <summary>
-        /// With no scanning service listening, the scan ends with an error, not with no pages.
+        /// With no scanning service listening, or one that hangs up before its final message, the
+        /// scan ends with an error, not with no pages or never.
         /// </summary>
         [Fact]
-        public async Task Scan_FailsWithoutTheScanningService()
+        public async Task Scan_FailsWithoutAWorkingScanningService()
         {
             var scanner = new ScannerService(new ApplicationPaths(Repo.NewFolder()), new ServiceCollection().AddLogging().BuildServiceProvider());
             await Assert.ThrowsAsync<HardwareAccessException>(() => scanner.ScanFromDeviceAsync(ScanType.Document));
+
+            var listener = new TcpListener(IPAddress.Loopback, 7575);
+            listener.Start();
+            var scan = scanner.ScanFromDeviceAsync(ScanType.Document);
+            using (var connection = await listener.AcceptSocketAsync())
+                await connection.ReceiveAsync(new byte[5]);
+            listener.Stop();
+            await Assert.ThrowsAsync<HardwareAccessException>(() => scan.WaitAsync(TimeSpan.FromSeconds(10)));
+        }
+    }
+
+    public class BoardFaultTests
+    {
+        /// <summary>
+        /// A status query fails, without hanging, when the board is gone or answers a garbled line.
+        /// </summary>
+        [Fact]
+        public async Task StatusQuery_FailsOnALostOrGarbledBoard()
+        {
+            var folder = Repo.NewFolder();
+            var lost = new MicroControllerService(new ComPortSettings { MicroControllerCom = Path.Combine(folder, "gone-tty") }, NullLogger<MicroControllerService>.Instance);
+            Assert.False(lost.InitSerial());
+            await Assert.ThrowsAsync<HardwareAccessException>(() => Task.Run(() => lost.QueryStatus()).WaitAsync(TimeSpan.FromSeconds(10)));
+
+            File.WriteAllText(Path.Combine(folder, "board.sh"), "read line; echo '[0,[[0,1'; sleep 30\n");
+            using var board = Repo.Start("socat", new[] { $"pty,raw,echo=0,link={folder}/tty", "SYSTEM:sh board.sh" }, null, folder);
+            Repo.WaitFor(() => File.Exists(Path.Combine(folder, "tty")), 10, "socat");
+            var garbled = new MicroControllerService(new ComPortSettings { MicroControllerCom = Path.Combine(folder, "tty") }, NullLogger<MicroControllerService>.Instance);
+            Assert.True(garbled.InitSerial());
+            Assert.ThrowsAny<Newtonsoft.Json.JsonException>(() => garbled.QueryStatus());
+
+            board.Kill(entireProcessTree: true);
+            board.WaitForExit();
+            Directory.Delete(folder, true);
         }
     }
 }

@@ -15,8 +15,7 @@ namespace HardwareAccess.Domain
         /// </summary>
         public override string ToString()
         {
-            return string.Format(
-                $"Nume: {FamilyName} {OtherNames}, CNP: {IdentityNumber}, Valid: {IsIdentityNumberValid}, CI: {CardSeries} {CardNumber}\n");
+            return $"Nume: {FamilyName} {OtherNames}, CNP: {IdentityNumber}, Valid: {IsIdentityNumberValid}, CI: {CardSeries} {CardNumber}\n";
         }
     }
 }

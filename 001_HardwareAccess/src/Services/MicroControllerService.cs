@@ -116,7 +116,8 @@ namespace HardwareAccess.Services
           _logger.LogDebug("Failed to close serial port: " + ex.Message);
         }
 
-        // Retries once a second with no limit, holding the semaphore the whole time.
+        // Retries once a second with no limit. The semaphore is released while it waits, so a status
+        // query meanwhile finds the port closed and fails instead of blocking.
         while (!_serialPort.IsOpen)
         {
           try
@@ -135,7 +136,9 @@ namespace HardwareAccess.Services
           }
 
           // Add a delay between reconnection attempts to avoid tight loops
+          lockObject.Release();
           await Task.Delay(1000); // Wait for 1 second before trying to reconnect
+          lockObject.Wait();
         }
 
         isReconnecting = false;
@@ -452,8 +455,9 @@ namespace HardwareAccess.Services
       }
       catch (JsonException ex)
       {
-        // Handle JSON parsing errors
+        // A garbled line is rethrown, so no all-zero status stands in for it.
         Trace.WriteLine(ex);
+        throw;
       }
 
       return microControllerStatus;

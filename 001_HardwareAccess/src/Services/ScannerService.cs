@@ -68,6 +68,12 @@ namespace HardwareAccess.Services
         logger.LogDebug("TCPClient ConnectErrorEvent"); 
         scanCompletedEvent.Set();
       };
+      // So does a connection that ends before the service's final message.
+      tcpClient.DisconnectedEvent += (s, e) =>
+      {
+        errorMessage = "The scanning service closed the connection.";
+        scanCompletedEvent.Set();
+      };
 
       tcpClient.MessageReceivedEvent += (sender, args) =>
       {
@@ -122,7 +128,8 @@ namespace HardwareAccess.Services
         {
           errorMessage = $"Scanner error handling MessageReceivedEvent: " + ex.Message;
           logger.LogDebug(errorMessage);
-          // A malformed message ends the scan, but the connection is not shut down here.
+          // A malformed message ends the scan and the connection.
+          tcpClient.shutDown();
           scanCompletedEvent.Set();
         }
       };
@@ -130,9 +137,9 @@ namespace HardwareAccess.Services
 
       var scanTask = Task.Run(() =>
       {
-        // Blocks a pool thread until finished, error or connect failure; with no terminating
-        // message this never returns and the busy flag stays set.
+        // Blocks a pool thread until finished, error, connect failure or a dropped connection.
         scanCompletedEvent.WaitOne();
+        scanCompletedEvent.Dispose();
 
         // The busy flag is cleared before any exception, so a failed scan does not block the next
         // one.

@@ -76,11 +76,12 @@ namespace HardwareAccess.Services
                     case 320:
                         _pad = new TPad("STU-430 or ePad", 100, 130, 150, 10, 12, 16, 110);
                         break;
-                    // With an unknown width _pad stays null or keeps its previous layout, and
-                    // DisplayOnPad still runs with it.
+                    // With an unknown width there is no layout to show, so the pad is blanked and
+                    // disconnected again.
                     default:
                         _logger.LogDebug("No compatible device found");
-                        break;
+                        CloseSignWizard();
+                        return;
                 }
                 DisplayOnPad();
             }

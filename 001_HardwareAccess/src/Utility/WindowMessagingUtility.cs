@@ -12,7 +12,7 @@ namespace HardwareAccess.Utility
     // Windows message and command constants
     private const uint WM_CLOSE = 0x10;
     private const uint WM_COMMAND = 0x0111;
-    private const int BN_CLICKED = 245;
+    private const int BN_CLICKED = 0;
     private const int IDOK = 1;
     private const int IDCANCEL = 2;
 
@@ -43,7 +43,7 @@ namespace HardwareAccess.Utility
         case WindowMessage.ButtonOk:
           #pragma warning disable CA1806 // Do not ignore method results
           // WM_COMMAND packs the notification code in the high word and the control id in the low
-          // word: 245 << 16 | 1 gives 0x00F50001.
+          // word: BN_CLICKED (0) << 16 | IDOK gives 1.
           SendMessage(hWnd, WM_COMMAND, new IntPtr(BN_CLICKED << 16 | IDOK), hWnd);
           #pragma warning restore CA1806
           break;

@@ -64,6 +64,12 @@ namespace HardwareAccess.Services.Scanner
 
         public event EventHandler ConnectErrorEvent;
 
+        /// <summary>
+        /// Raised when the client shuts down on its own: the service closed the connection, a
+        /// socket error, or a bad frame header.
+        /// </summary>
+        public event EventHandler DisconnectedEvent;
+
         public TCPClient(ILogger logger)
         {
             this.logger = logger;
@@ -108,25 +114,24 @@ namespace HardwareAccess.Services.Scanner
                 catch (Exception exception)
                 {
                     logger.LogDebug("Scanner connection error " + exception.StackTrace + " " + exception.Message);
+                    shutDown();
                     ConnectErrorEvent?.Invoke(this, EventArgs.Empty);
                 }
             });
         }
 
         /// <summary>
-        /// Shutdown and Close run only while the socket reports connected. The reference is always
-        /// cleared.
+        /// Shutdown runs only while the socket reports connected; Close always runs. The reference
+        /// is always cleared.
         /// </summary>
         public void shutDown()
         {
             logger.LogDebug("Client shutDown");
-            if (serverConnectionSocket != null && serverConnectionSocket.Connected)
-            {
-                serverConnectionSocket.Shutdown(SocketShutdown.Both);
-                serverConnectionSocket.Close();
-            }
-
             shutDownClient = true;
+            if (serverConnectionSocket != null && serverConnectionSocket.Connected)
+                serverConnectionSocket.Shutdown(SocketShutdown.Both);
+            serverConnectionSocket?.Close();
+
             serverConnectionSocket = null;
         }
 
@@ -138,14 +143,26 @@ namespace HardwareAccess.Services.Scanner
         {
             var thisPkt = (Packet) ar.AsyncState;
             if (serverConnectionSocket == null || serverConnectionSocket.Connected == false)
+            {
+                // A socket error leaves the socket not connected; unless the client shut it down
+                // itself, that ends the connection as a close by the peer does.
+                if (!shutDownClient)
+                {
+                    shutDown();
+                    DisconnectedEvent?.Invoke(this, EventArgs.Empty);
+                }
                 return;
+            }
             var received = serverConnectionSocket.EndReceive(ar, out var socketError);
             if (socketError != SocketError.Success)
                 received = 0;
             // A zero-byte read means the peer closed the connection; a socket error is handled the
             // same way.
             if (received == 0)
+            {
                 shutDown();
+                DisconnectedEvent?.Invoke(this, EventArgs.Empty);
+            }
             else if (received + thisPkt.bufferPos != thisPkt.buffer.Length)
             {
                 thisPkt.bufferPos += received;
@@ -178,6 +195,7 @@ namespace HardwareAccess.Services.Scanner
                     {
                         logger.LogDebug($"Invalid scanner message length {messageLength}");
                         shutDown();
+                        DisconnectedEvent?.Invoke(this, EventArgs.Empty);
                         return;
                     }
                     if (serverConnectionSocket != null)
