@@ -276,15 +276,11 @@ namespace soldetec
         }
 
         /// <summary>
-        /// Records now as the last ping time; true when the previous one was within the timeout.
+        /// True when the last ping time is within the timeout of now.
         /// </summary>
-        public bool updateLastPingTime()
-        {
-            int now = Environment.TickCount;
-            bool inTime = unchecked(now - lastPingTime) <= pingTimeout;
-            lastPingTime = now;
-            return inTime;
-        }
+        public bool checkPingTime() => unchecked(Environment.TickCount - lastPingTime) <= pingTimeout;
+
+        public void updateLastPingTime() => lastPingTime = Environment.TickCount;
 
         public int getLastPingTime() => lastPingTime;
         public void enablePing(bool flag) => enabled = flag ? 1 : 0;

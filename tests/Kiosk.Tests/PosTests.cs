@@ -60,6 +60,37 @@ namespace Kiosk.Tests
             Assert.Null(otherResponse.getInt32(Result));
         }
 
+        /// <summary>
+        /// The wrapper reads back its settings, checks the ping time without moving it, and frees
+        /// each native object once however often it is disposed.
+        /// </summary>
+        [Fact]
+        public void Wrapper_ChecksAndReleasesItsNativeObjects()
+        {
+            using var config = new PSECRConfigCs(11, "ECR", 115200, 7, "E", 1);
+            Assert.Equal(7, config.getDataBits());
+
+            using var connector = new PSECRConnectorCs(config);
+            using var pinger = new PingerCs(connector);
+            var lastPing = pinger.getLastPingTime();
+            Thread.Sleep(50);
+            Assert.True(pinger.checkPingTime());
+            Assert.Equal(lastPing, pinger.getLastPingTime());
+            pinger.setPingTimeout(10);
+            Assert.False(pinger.checkPingTime());
+
+            var request = new SaleRequestCs(1500, 42, 946);
+            request.Dispose();
+            request.Dispose();
+            Assert.Equal(0, request.getCrn());
+
+            var container = new TLVContainerCs();
+            container.Dispose();
+            container.Dispose();
+            container.add(Function, 1);
+            Assert.Null(container.getInt32(Function));
+        }
+
         [Fact]
         public async Task Pay_RefusesAnEmptyPort()
         {

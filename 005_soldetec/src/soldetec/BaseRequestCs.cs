@@ -51,6 +51,7 @@ namespace soldetec
                 {
                     baseRequest->destroy(1u);
                 }
+                request = null;
             }
             GC.KeepAlive(this);
         }

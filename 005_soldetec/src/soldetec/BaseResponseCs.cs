@@ -84,6 +84,7 @@ namespace soldetec
                 if (baseResponse != null) {
                     baseResponse->destroy(1u);
                 }
+                response = null;
             }
             GC.KeepAlive(this);
         }

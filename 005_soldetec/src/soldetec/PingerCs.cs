@@ -60,9 +60,9 @@ namespace soldetec
             bool returnValue;
             if ((IntPtr)pinger != IntPtr.Zero)
             {
-                // Calls updateLastPingTime and returns its result; with no native pinger the
-                // answer is false.
-                bool result = (pinger->updateLastPingTime());
+                // True while the last ping is within the ping timeout; the last ping time is left
+                // as it is. With no native pinger the answer is false.
+                bool result = (pinger->checkPingTime());
                 GC.KeepAlive(this);
                 returnValue = result;
                 return returnValue;

@@ -30,6 +30,7 @@ namespace soldetec
                 if (container != null) {
                     container->destroy(1u);
                 }
+                tlvContainer = null;
             }
             // Keeps this wrapper reachable until the native call above has returned, so the
             // finalizer cannot run in the middle of it.
