@@ -18,7 +18,7 @@ namespace Tesseract
         Symbol
     }
 
-    public class Pix
+    public class Pix : IDisposable
     {
         internal byte[] Bytes { get; }
 
@@ -30,6 +30,10 @@ namespace Tesseract
         public static Pix LoadFromMemory(byte[] bytes)
         {
             return new Pix(bytes);
+        }
+
+        public void Dispose()
+        {
         }
     }
 

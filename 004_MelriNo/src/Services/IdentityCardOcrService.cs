@@ -35,11 +35,11 @@ namespace MelriNo.Services
                 List<string> lines = new List<string>();
                 using (var ms = new MemoryStream(imageBytes))
                 {
-                    Bitmap bmp = new Bitmap(ms);
+                    using Bitmap bmp = new Bitmap(ms);
 
                     LogMessageEvent?.Invoke(this, "ImageSize: " + bmp.Size.ToString());
 
-                    Pix pix = BitmapToTesseractPix(bmp);
+                    using Pix pix = BitmapToTesseractPix(bmp);
 
                     using (var page = engine.Process(pix))
                     {

@@ -95,7 +95,7 @@ public class MachineController : ControllerBase
                     };
                 }
 
-                var ocrService = new IdentityCardOcrService(_appPaths);
+                using var ocrService = new IdentityCardOcrService(_appPaths);
                 var readResult = ocrService.RunOcrOnBase64Image(base64Content);
                 return new ScanAndReadResult<IdentityCardData>
                 {
@@ -343,6 +343,7 @@ public class MachineController : ControllerBase
                     OpenDepositOperationException => 1,
                     CloseDepositOperationException => 1,
                     PrintingOperationException => 1,
+                    UsbAccessException => 1,
                     SoftwareOperationException => 1,
                     _ => 500
                 }
