@@ -26,7 +26,7 @@ namespace MelviTec
         private readonly Mutex _operationLock = new Mutex();
         private readonly Timer _proximityTimer;
 
-        private Random random = new Random();
+        private Random random = Random.Shared;
 
         private int _scanIndex;
         private bool _isBusy;

@@ -73,8 +73,18 @@ namespace MelviTec
             Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
 
             // Created without a due time, so the timer stays idle until StartProximityTimer is
-            // called.
-            _proximityTimer = new Timer(state => CheckProximityPresence());
+            // called. A failed check is logged; thrown on the timer thread it would end the process.
+            _proximityTimer = new Timer(state =>
+            {
+                try
+                {
+                    CheckProximityPresence();
+                }
+                catch (Exception e)
+                {
+                    _serviceProvider.GetRequiredService<ILogger<MelviTecProduction>>().LogWarning(e, "Proximity check failed.");
+                }
+            });
         }
 
         public Task OpenScannerDoor(CancellationToken token)
@@ -133,11 +143,11 @@ namespace MelviTec
         {
             return LogLockAndExecute(token, async logger =>
             {
-                var waitForSignature = new ManualResetEvent(false);
+                using var waitForSignature = new ManualResetEvent(false);
                 FileScan fileScan = null;
-                // A new handler is added on each call and never removed, so earlier handlers also
-                // fire on later signatures.
-                _signatureService.FinishSigningEvent += (sender, args) =>
+                // The handler is removed when this call ends, so a later signature reaches only its
+                // own call.
+                EventHandler<FileEventArgs> onFinishSigning = (sender, args) =>
                 {
                     fileScan = new FileScan
                     {
@@ -146,12 +156,20 @@ namespace MelviTec
                     };
                     waitForSignature.Set();
                 };
+                _signatureService.FinishSigningEvent += onFinishSigning;
+                try
+                {
+                    _signatureService.ActivatePadScreen();
 
-                _signatureService.ActivatePadScreen();
-
-                // Waits on a pool thread with no timeout and without observing the token; the
-                // operation stays busy until the pad raises its event.
-                await Task.Run(() => waitForSignature.WaitOne());
+                    // Waits on a pool thread with no timeout until the pad raises its event or the
+                    // token is cancelled.
+                    await Task.Run(() => WaitHandle.WaitAny(new[] { waitForSignature, token.WaitHandle }));
+                    token.ThrowIfCancellationRequested();
+                }
+                finally
+                {
+                    _signatureService.FinishSigningEvent -= onFinishSigning;
+                }
                 return fileScan;
             });
         }
@@ -322,8 +340,7 @@ namespace MelviTec
         private async Task InternalPrintAndDeposit(Stream pdfContent, ILogger logger, CancellationToken token)
         {
             var status = _microController.QueryStatus(2);
-            // Dereferences status before the null check below, so a null status throws here.
-            logger.LogDebug($"Inainte de verificare foi depuse {status.PaperSensors[2]}");
+            logger.LogDebug($"Inainte de verificare foi depuse {status?.PaperSensors[2]}");
 
             // Printing is allowed only when sensor 2 reports deposited sheets.
             if (status != null && status.PaperSensors[2] != 0)
@@ -346,7 +363,7 @@ namespace MelviTec
                 for (var i = 0; i < 15; i++)
                 {
                     var printStatus = _microController.QueryStatus(2);
-                    if (status != null && printStatus.PageCounter > initialPageCounter)
+                    if (printStatus != null && printStatus.PageCounter > initialPageCounter)
                     {
                         await Task.Delay(1000);
                         break;
@@ -429,7 +446,7 @@ namespace MelviTec
 
         private void InternalPrintLaser(Stream pdfContent, ILogger logger, CancellationToken token)
         {
-            var pdfDocument = new PDFDocument();
+            using var pdfDocument = new PDFDocument();
             pdfDocument.SerialNumber = PdfDocumentLicense;
             pdfDocument.PrerenderDocumentPages = false;
             pdfDocument.IncrementalLoad = false;
@@ -442,7 +459,8 @@ namespace MelviTec
             {
                 try
                 {
-                    var printQueue = new PrintQueue(new PrintServer(), _deviceConfig.LaserPrinterName);
+                    using var printServer = new PrintServer();
+                    using var printQueue = new PrintQueue(printServer, _deviceConfig.LaserPrinterName);
                     pdfDocument.Print(new PDFPrintSettings(printQueue));
                 }
                 catch (Exception e)

@@ -6,7 +6,7 @@ using O2S.Components.PDFView4NET.Printing;
 
 namespace O2S.Components.PDFView4NET
 {
-    public class PDFDocument
+    public class PDFDocument : IDisposable
     {
         public string SerialNumber { get; set; }
 
@@ -28,6 +28,10 @@ namespace O2S.Components.PDFView4NET
         public void Print(PDFPrintSettings settings)
         {
             throw new InvalidOperationException("PDF component: no document has been loaded.");
+        }
+
+        public void Dispose()
+        {
         }
     }
 }

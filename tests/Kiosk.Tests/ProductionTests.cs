@@ -150,34 +150,53 @@ namespace Kiosk.Tests
         }
     }
 
-    [CollectionDefinition("signature")]
-    public class SignatureCollection : ICollectionFixture<SignatureStack>
+    [CollectionDefinition("isolated")]
+    public class IsolatedCollection : ICollectionFixture<IsolatedStack>
     {
     }
 
-    [Collection("signature")]
-    public class SignatureTests
+    [Collection("isolated")]
+    public class IsolatedTests
     {
-        private readonly SignatureStack _stack;
+        private const string Payment = "Machine/PayWithPos?amount=10&crn=1&currencyCode=946";
+        private readonly IsolatedStack _stack;
 
-        public SignatureTests(SignatureStack stack)
+        public IsolatedTests(IsolatedStack stack)
         {
             _stack = stack;
         }
 
         /// <summary>
-        /// The pad SDK refuses its licence, so the pad never connects and the read waits, as
-        /// written, keeping the kiosk busy.
+        /// The pad SDK refuses its licence, so the pad never connects and the read waits, keeping
+        /// the kiosk busy, until StopAllOperations ends it.
         /// </summary>
         [Fact]
-        public async Task ReadSignature_WaitsForAPadThatNeverConnects()
+        public async Task ReadSignature_WaitsUntilStopped()
         {
-            var read = _stack.Client.PostAsync("Machine/ReadSignature", null);
+            var read = _stack.Post("Machine/ReadSignature");
             await Task.Delay(3000);
             Assert.False(read.IsCompleted);
 
-            var busy = await _stack.Post("Machine/CloseDepositDoor");
+            var busy = await _stack.Post(Payment);
             Assert.Equal("Another operation is already in progress.", busy.GetProperty("statusMessage").GetString());
+
+            await _stack.Client.PostAsync("Machine/StopAllOperations", null);
+            Assert.Equal(1, (await read.WaitAsync(TimeSpan.FromSeconds(10))).GetProperty("status").GetInt32());
+            Assert.True((await _stack.Post(Payment)).GetProperty("data").GetBoolean());
+        }
+
+        /// <summary>
+        /// Status queries that fail on the proximity timer's thread, here because the board has
+        /// stopped answering, leave the service running.
+        /// </summary>
+        [Fact]
+        public async Task ProximityTimer_OutlivesASilentBoard()
+        {
+            await _stack.Client.PostAsync("Machine/StartProximityTimer", null);
+            Repo.Start("pkill", new[] { "-f", $"Board {_stack.RunDir}/board-tty" }).WaitForExit();
+            await Task.Delay(5000);
+            Assert.True((await _stack.Client.GetAsync("Machine/MachineCode")).IsSuccessStatusCode);
+            await _stack.Client.PostAsync("Machine/StopProximityTimer", null);
         }
     }
 }

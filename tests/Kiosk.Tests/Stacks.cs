@@ -134,9 +134,9 @@ namespace Kiosk.Tests
     }
 
     /// <summary>
-    /// A second production stack, for the signature read that keeps its service busy.
+    /// A second production stack, for the jobs that hold its service or cut off its board.
     /// </summary>
-    public class SignatureStack : ProductionStack
+    public class IsolatedStack : ProductionStack
     {
     }
 
