@@ -78,7 +78,7 @@ namespace InfoKioskIxridex2
                 : "System32";
             var windowsDirectory = Environment.ExpandEnvironmentVariables("%windir%");
 
-            var process = Process.Start(new ProcessStartInfo
+            using var process = Process.Start(new ProcessStartInfo
             {
                 WindowStyle = ProcessWindowStyle.Hidden,
                 FileName = Path.Combine(windowsDirectory, system32Path, "cmd.exe"),
