@@ -6,7 +6,7 @@
 set -euo pipefail
 root=$(cd "$(dirname "$0")/.." && pwd)
 run=$(mkdir -p "${KIOSK_RUN_DIR:-$root/run}" && cd "${KIOSK_RUN_DIR:-$root/run}" && pwd)
-service_dir="$root/004_MelriNo/bin/Debug/net10.0-windows"
+service_dir="$root/MelriNo/bin/Debug/net10.0-windows"
 
 [ -n "${KIOSK_SKIP_BUILD:-}" ] || dotnet build "$root/Kiosk.sln" -nologo -v q
 gcc -shared -fPIC -o "$run/modemlines.so" "$root/stubs/Board/modemlines.c" -ldl

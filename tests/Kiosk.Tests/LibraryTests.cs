@@ -26,7 +26,7 @@ namespace Kiosk.Tests
             Assert.Equal("RX", card.CardSeries);
             Assert.Equal("123456", card.CardNumber);
 
-            var blank = Convert.ToBase64String(File.ReadAllBytes(Path.Combine(Repo.Root, "003_MelviTec", "Content", "JaneDoeSignature.png")));
+            var blank = Convert.ToBase64String(File.ReadAllBytes(Path.Combine(Repo.Root, "MelviTec", "Content", "JaneDoeSignature.png")));
             var unread = Assert.Throws<SoftwareOperationException>(() => ocr.RunOcrOnBase64Image(blank));
             Assert.Equal("Could not read Identity Card information.", unread.Message);
 

@@ -145,7 +145,7 @@ namespace Kiosk.Tests
     /// </summary>
     public class DevelopmentStack : ServiceStack
     {
-        public static readonly string ServiceDir = Path.Combine(Repo.Root, "004_MelriNo", "bin", "Debug", "net10.0-windows");
+        public static readonly string ServiceDir = Path.Combine(Repo.Root, "MelriNo", "bin", "Debug", "net10.0-windows");
 
         public DevelopmentStack() : base(5001, Path.Combine(ServiceDir, "MelriNo"),
             new[] { "--contentRoot", ServiceDir, "--urls", "http://127.0.0.1:5001" },
