@@ -9,11 +9,11 @@ namespace HardwareAccess
   /// </summary>
   internal class PosPrintListener : TLVCallbackServerCs
   {
-    private const int EcrTlvChannel = 2;
-    private const ushort OperationTag = 0xA000;
-    private const ushort FunctionTag = 0xA005;
-    private const ushort TimeoutTag = 0xA006;
-    private const ushort ResultTag = 0xB00D;
+    private const int EcrTlvChannel = EcrConstantsCs.IncomingChannel;
+    private const ushort OperationTag = EcrConstantsCs.TagOperation;
+    private const ushort FunctionTag = EcrConstantsCs.TagCode;
+    private const ushort TimeoutTag = EcrConstantsCs.TagValue;
+    private const ushort ResultTag = EcrConstantsCs.TagStatus;
 
     private readonly ILogger _logger;
     private bool requestReceived = false;
@@ -49,7 +49,7 @@ namespace HardwareAccess
         {
           writeText("Invalid operation");
           // Result 2 marks a rejected request; 0 below marks acceptance.
-          response.add(ResultTag, 2);
+          response.add(ResultTag, EcrConstantsCs.StatusInvalidMsg);
           return;
         }
 
@@ -62,7 +62,7 @@ namespace HardwareAccess
           if (!function.HasValue)
           {
             writeText("Invalid function");
-            response.add(ResultTag, 2);
+            response.add(ResultTag, EcrConstantsCs.StatusInvalidMsg);
             return;
           }
 
@@ -70,7 +70,7 @@ namespace HardwareAccess
           if (timeout == null)
           {
             writeText("Invalid timeout value");
-            response.add(ResultTag, 2);
+            response.add(ResultTag, EcrConstantsCs.StatusInvalidMsg);
             return;
           }
 
@@ -85,12 +85,12 @@ namespace HardwareAccess
           catch (FormatException)
           {
             writeText($"Unable to parse timeout value '{timeout}'");
-            response.add(ResultTag, 2);
+            response.add(ResultTag, EcrConstantsCs.StatusInvalidMsg);
           }
         }
         else
         {
-          response.add(ResultTag, 0);
+          response.add(ResultTag, EcrConstantsCs.StatusOk);
           txnDone = true;
         }
       }

@@ -13,34 +13,34 @@ namespace HardwareAccess
     /// </summary>
     public static void printContainer(ILogger logger, TLVContainerCs container, OnUiMessage? uiMessage)
     {
-      logger.LogInformation(tagDataToHexStr(container, 0xA000));
-      logger.LogInformation(tagDataToHexStr(container, 0xA001));
-      logger.LogInformation(tagDataToHexStr(container, 0xA002));
-      logger.LogInformation(tagDataToHexStr(container, 0xA003));
-      logger.LogInformation(tagDataToHexStr(container, 0xA004));
-      logger.LogInformation(tagDataToHexStr(container, 0xA00C));
-      logger.LogInformation(tagDataToHexStr(container, 0xA005));
-      logger.LogInformation(tagDataToHexStr(container, 0xA006));
-      logger.LogInformation(tagDataToHexStr(container, 0xA009));
-      logger.LogInformation(tagDataToHexStr(container, 0xA00A));
-      logger.LogInformation(tagDataToHexStr(container, 0xA00B));
+      logger.LogInformation(tagDataToHexStr(container, EcrConstantsCs.TagOperation));
+      logger.LogInformation(tagDataToHexStr(container, EcrConstantsCs.TagCrn));
+      logger.LogInformation(tagDataToHexStr(container, EcrConstantsCs.TagAmount));
+      logger.LogInformation(tagDataToHexStr(container, EcrConstantsCs.TagCurrency));
+      logger.LogInformation(tagDataToHexStr(container, EcrConstantsCs.TagResult));
+      logger.LogInformation(tagDataToHexStr(container, EcrConstantsCs.TagResponseCode));
+      logger.LogInformation(tagDataToHexStr(container, EcrConstantsCs.TagCode));
+      logger.LogInformation(tagDataToHexStr(container, EcrConstantsCs.TagValue));
+      logger.LogInformation(tagDataToHexStr(container, EcrConstantsCs.TagRrn));
+      logger.LogInformation(tagDataToHexStr(container, EcrConstantsCs.TagCancel));
+      logger.LogInformation(tagDataToHexStr(container, EcrConstantsCs.TagDialogResult));
       // The hex pass includes result tag B00D, which the UTF-8 pass does not.
-      logger.LogInformation(tagDataToHexStr(container, 0xB00D));
-      logger.LogInformation(tagDataToHexStr(container, 0xA00D));
+      logger.LogInformation(tagDataToHexStr(container, EcrConstantsCs.TagStatus));
+      logger.LogInformation(tagDataToHexStr(container, EcrConstantsCs.TagCustomTlv));
 
       logger.LogInformation("-----------");
 
-      logger.LogInformation(tagDataToUtf8Str(container, 0xA000));
-      logger.LogInformation(tagDataToUtf8Str(container, 0xA001));
-      logger.LogInformation(tagDataToUtf8Str(container, 0xA002));
-      logger.LogInformation(tagDataToUtf8Str(container, 0xA003));
-      logger.LogInformation(tagDataToUtf8Str(container, 0xA004));
-      logger.LogInformation(tagDataToUtf8Str(container, 0xA00C));
-      logger.LogInformation(tagDataToUtf8Str(container, 0xA005));
-      logger.LogInformation(tagDataToUtf8Str(container, 0xA006));
+      logger.LogInformation(tagDataToUtf8Str(container, EcrConstantsCs.TagOperation));
+      logger.LogInformation(tagDataToUtf8Str(container, EcrConstantsCs.TagCrn));
+      logger.LogInformation(tagDataToUtf8Str(container, EcrConstantsCs.TagAmount));
+      logger.LogInformation(tagDataToUtf8Str(container, EcrConstantsCs.TagCurrency));
+      logger.LogInformation(tagDataToUtf8Str(container, EcrConstantsCs.TagResult));
+      logger.LogInformation(tagDataToUtf8Str(container, EcrConstantsCs.TagResponseCode));
+      logger.LogInformation(tagDataToUtf8Str(container, EcrConstantsCs.TagCode));
+      logger.LogInformation(tagDataToUtf8Str(container, EcrConstantsCs.TagValue));
       // A007 and A008 appear only in the UTF-8 pass.
-      logger.LogInformation(tagDataToUtf8Str(container, 0xA007));
-      logger.LogInformation(tagDataToUtf8Str(container, 0xA008));
+      logger.LogInformation(tagDataToUtf8Str(container, EcrConstantsCs.TagMessage));
+      logger.LogInformation(tagDataToUtf8Str(container, EcrConstantsCs.TagReceipt));
     }
 
     private static string tagDataToHexStr(TLVContainerCs container, ushort tag)

@@ -15,18 +15,16 @@ namespace HardwareAccess.Services
     /// </summary>
     public class PosPaymentService : OnUiMessage
     {
-        private const int CallbackEncoding = 2;
-        private const int RequestEncoding = 1;
         private const int ResultSuccess = 0;
 
-        private const ushort TagOperation = 40960;
-        private const ushort TagCrn = 40961;
-        private const ushort TagAmount = 40962;
-        private const ushort TagResult = 40964;
-        private const ushort TagErrorDescription = 40967;
-        private const ushort TagClientReceipt = 40968;
-        private const ushort TagResponseCode = 40972;
-        private const ushort TAG_CODE_19_BSM_CSC = 40973;
+        private const ushort TagOperation = EcrConstantsCs.TagOperation;
+        private const ushort TagCrn = EcrConstantsCs.TagCrn;
+        private const ushort TagAmount = EcrConstantsCs.TagAmount;
+        private const ushort TagResult = EcrConstantsCs.TagResult;
+        private const ushort TagErrorDescription = EcrConstantsCs.TagMessage;
+        private const ushort TagClientReceipt = EcrConstantsCs.TagReceipt;
+        private const ushort TagResponseCode = EcrConstantsCs.TagResponseCode;
+        private const ushort TAG_CODE_19_BSM_CSC = EcrConstantsCs.TagCustomTlv;
 
         private readonly ComPortSettings _commSettings;
         private readonly ILogger _logger;
@@ -70,7 +68,7 @@ namespace HardwareAccess.Services
 
                 // The listener must be registered before execute so that extend, display and
                 // completion callbacks raised during the sale reach it.
-                psEcrConnector.setTLVCallback(listener, CallbackEncoding);
+                psEcrConnector.setTLVCallback(listener, EcrConstantsCs.IncomingChannel);
 
                 BaseRequestCs request = new SaleRequestCs(amount, crn, currencyCode);
 
@@ -80,7 +78,7 @@ namespace HardwareAccess.Services
 
                 // The last argument is passed to execute as a timeout; any status other than
                 // ResultSuccess ends the payment as failed without polling.
-                var executeResult = psEcrConnector.execute(req, resp, RequestEncoding, 15000);
+                var executeResult = psEcrConnector.execute(req, resp, EcrConstantsCs.TransactionChannel, 15000);
 
                 if (executeResult != ResultSuccess)
                 {
@@ -117,7 +115,7 @@ namespace HardwareAccess.Services
                             {
                                 _logger.LogDebug("Trying to identify POS transaction id.");
 
-                                listener.onResponse(req, resp, RequestEncoding);
+                                listener.onResponse(req, resp, EcrConstantsCs.TransactionChannel);
 
                                 _logger.LogDebug("TagOperation: " + resp.getString(TagOperation));
 
