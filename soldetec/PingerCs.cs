@@ -203,9 +203,9 @@ namespace soldetec
         /// <summary>
         /// Only the disposing path runs Dtor; a finalizer call with false releases nothing here.
         /// </summary>
-        virtual protected void Dispose([MarshalAs(UnmanagedType.U1)] bool A_0)
+        virtual protected void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
         {
-            if (A_0)
+            if (disposing)
             {
                 Dtor();
             }

@@ -5,7 +5,7 @@ namespace soldetec
 {
     public abstract unsafe partial class TLVCallbackClientCs : IDisposable
     {
-        private unsafe TLVCallbackClient* tlvCallbackclient;
+        private unsafe TLVCallbackClient* tlvCallbackClient;
 
         /// <summary>
         /// The response wrapper is newly created for every call and is never disposed here.
@@ -20,16 +20,16 @@ namespace soldetec
 
         private void finalizeCallback()
         {
-            if (tlvCallbackclient != null)
+            if (tlvCallbackClient != null)
             {
-                tlvCallbackclient->destroy(1u);
-                tlvCallbackclient = null;
+                tlvCallbackClient->destroy(1u);
+                tlvCallbackClient = null;
             }
         }
 
         internal unsafe TLVCallbackClient* getTlvCallbackClient()
         {
-            TLVCallbackClient* result = tlvCallbackclient;
+            TLVCallbackClient* result = tlvCallbackClient;
             return result;
         }
 
@@ -39,7 +39,7 @@ namespace soldetec
         /// </summary>
         internal unsafe void callOnError(int errCode)
         {
-            if (tlvCallbackclient != null)
+            if (tlvCallbackClient != null)
             {
                 onError(errCode);
             }
@@ -47,7 +47,7 @@ namespace soldetec
 
         internal unsafe void callOnResponse(TLVContainer* response, int channelId)
         {
-            if (tlvCallbackclient != null)
+            if (tlvCallbackClient != null)
             {
                 onResponse(new TLVContainerCs(response), channelId);
             }

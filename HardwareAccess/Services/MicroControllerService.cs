@@ -424,7 +424,7 @@ namespace HardwareAccess.Services
 
         JArray inputs = (JArray)statusArr[0];
         JArray motors = (JArray)statusArr[1];
-        JArray status_Z0 = (JArray)statusArr[2];
+        JArray status = (JArray)statusArr[2];
         JArray heartBeat = (JArray)statusArr[3];
         JArray counters = (JArray)statusArr[4];
 

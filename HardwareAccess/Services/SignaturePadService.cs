@@ -111,8 +111,8 @@ namespace HardwareAccess.Services
             WizCtl.AddObject(ObjectType.ObjectText, "why", "right", _pad.whyY, " ", null);
 
             WizCtl.Font = _pad.ButtonFont;
-            WizCtl.AddObject(ObjectType.ObjectButton, "Clear", "left", "bottom", "Clear", _pad.buttonWith);
-            WizCtl.AddObject(ObjectType.ObjectButton, "OK", "right", "bottom", "OK", _pad.buttonWith);
+            WizCtl.AddObject(ObjectType.ObjectButton, "Clear", "left", "bottom", "Clear", _pad.buttonWidth);
+            WizCtl.AddObject(ObjectType.ObjectButton, "OK", "right", "bottom", "OK", _pad.buttonWidth);
             // The handler is attached after the layout is built and before Display, so button
             // events reach DisplayScreen_Handler.
             WizCallback.EventHandler = new WizardCallback.Handler(DisplayScreen_Handler);
@@ -198,15 +198,15 @@ namespace HardwareAccess.Services
         public stdole.IFontDisp TextFont;
         public stdole.IFontDisp ButtonFont;
         public stdole.IFontDisp SigLineFont;
-        public int signatureLineY, whoY, whyY, buttonWith;
+        public int signatureLineY, whoY, whyY, buttonWidth;
 
-        public TPad(string model, int signatureLineY, int whoY, int whyY, int textFontSize, int buttonFontSize, int signLineSize, int buttonWith)
+        public TPad(string model, int signatureLineY, int whoY, int whyY, int textFontSize, int buttonFontSize, int signLineSize, int buttonWidth)
         {
             Model = model;
             this.signatureLineY = signatureLineY;
             this.whoY = whoY;
             this.whyY = whyY;
-            this.buttonWith = buttonWith;
+            this.buttonWidth = buttonWidth;
             TextFont = SetFontProperties(padFont, textFontSize);
             ButtonFont = SetFontProperties(padFont, buttonFontSize);
             SigLineFont = SetFontProperties(padFont, signLineSize);

@@ -36,12 +36,9 @@ namespace HardwareAccess.Services.Scanner
             return JsonConvert.SerializeObject(message);
         }
 
-        /// <summary>
-        /// The parameter holds JSON text, not raw bytes.
-        /// </summary>
-        public static T FromString<T>(string bytes)
+        public static T FromString<T>(string json)
         {
-            return JsonConvert.DeserializeObject<T>(bytes);
+            return JsonConvert.DeserializeObject<T>(json);
         }
     }
 

@@ -189,8 +189,8 @@ namespace HardwareAccess.Services.Scanner
                 {
                     // Bytes 1 to 4 are the payload length. BitConverter reads them in machine byte
                     // order, matching sendMessage.
-                    byte[] _tmp = {thisPkt.buffer[1], thisPkt.buffer[2], thisPkt.buffer[3], thisPkt.buffer[4]};
-                    var messageLength = BitConverter.ToInt32(_tmp, 0);
+                    byte[] lengthBytes = {thisPkt.buffer[1], thisPkt.buffer[2], thisPkt.buffer[3], thisPkt.buffer[4]};
+                    var messageLength = BitConverter.ToInt32(lengthBytes, 0);
                     if (messageLength < 0)
                     {
                         logger.LogDebug($"Invalid scanner message length {messageLength}");
@@ -217,14 +217,14 @@ namespace HardwareAccess.Services.Scanner
         {
             logger.LogDebug($"Client sendMessage {message}");
             var msgbuffer = Encoding.UTF8.GetBytes(message);
-            var pmsg = new byte[msgbuffer.Length + 5];
+            var pmsg = new byte[msgbuffer.Length + Packet.HeaderSize];
             var lenBytes = BitConverter.GetBytes(msgbuffer.Length);
             pmsg[0] = (byte) PacketType.Message;
             pmsg[1] = lenBytes[0];
             pmsg[2] = lenBytes[1];
             pmsg[3] = lenBytes[2];
             pmsg[4] = lenBytes[3];
-            Buffer.BlockCopy(msgbuffer, 0, pmsg, 5, msgbuffer.Length);
+            Buffer.BlockCopy(msgbuffer, 0, pmsg, Packet.HeaderSize, msgbuffer.Length);
             serverConnectionSocket.Send(pmsg);
         }
     }

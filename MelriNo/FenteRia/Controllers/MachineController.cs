@@ -186,12 +186,12 @@ public class MachineController : ControllerBase
                 TokenSource.Token);
 
             var finalDepthMm = _melviTec.MeasureDocumentDepthMm();
-            FillStatus finalDeptLevel = DetermineFillStatus(finalDepthMm);
+            FillStatus finalFillStatus = DetermineFillStatus(finalDepthMm);
             // The fill status is sent only when the level changes, for example from Normal to
             // Almost, so repeated deposits within the same level send nothing.
-            if (initialFillStatus != finalDeptLevel)
+            if (initialFillStatus != finalFillStatus)
             {
-                await _cmsService.SendFillStatus(finalDeptLevel);
+                await _cmsService.SendFillStatus(finalFillStatus);
             }
         });
     }
