@@ -78,8 +78,7 @@ namespace HardwareAccess
           {
             // The timeout arrives as text, e.g. "30" sets the extension to 30 seconds; a
             // non-numeric value keeps the previous extension.
-            int extendTo = Int32.Parse(timeout);
-            this.extendToSec = extendTo;
+            extendToSec = Int32.Parse(timeout);
             requestReceived = true;
           }
           catch (FormatException)

@@ -115,8 +115,7 @@ namespace MelviTec
         {
             return LogLockAndExecute(token, async logger =>
             {
-                var scanResult = await _scannerService.ScanFromDeviceAsync(HardwareAccess.Services.Scanner.ScanType.Document);
-                return scanResult;
+                return await _scannerService.ScanFromDeviceAsync(HardwareAccess.Services.Scanner.ScanType.Document);
             });
         }
 
@@ -134,8 +133,7 @@ namespace MelviTec
         {
             return LogLockAndExecute(token, async logger =>
             {
-                var paymentStatus = await _paymentService.Pay(amount, crn, currencyCode);
-                return paymentStatus;
+                return await _paymentService.Pay(amount, crn, currencyCode);
             });
         }
 

@@ -46,11 +46,7 @@ namespace soldetec
         {
             if (request != null)
             {
-                BaseRequest* baseRequest = request;
-                if (baseRequest != null)
-                {
-                    baseRequest->destroy(1u);
-                }
+                request->destroy(1u);
                 request = null;
             }
             GC.KeepAlive(this);

@@ -36,7 +36,7 @@ namespace soldetec
         {
             if (response != null) {
                 unsafe {
-                    sbyte* pszRespCode = ((BaseResponse*)response)->getRespCode();
+                    sbyte* pszRespCode = response->getRespCode();
                     if (pszRespCode != null) {
                         GC.KeepAlive(this);
                         return new String(pszRespCode);
@@ -49,7 +49,7 @@ namespace soldetec
         {
             if (response != null) {
                 unsafe {
-                    sbyte* pszMessage = ((BaseResponse*)response)->getMessage();
+                    sbyte* pszMessage = response->getMessage();
                     if (pszMessage != null) {
                         GC.KeepAlive(this);
                         return new String(pszMessage);
@@ -80,10 +80,7 @@ namespace soldetec
         private void deleteResponse()
         {
             if (response != null) {
-                BaseResponse* baseResponse = response;
-                if (baseResponse != null) {
-                    baseResponse->destroy(1u);
-                }
+                response->destroy(1u);
                 response = null;
             }
             GC.KeepAlive(this);

@@ -27,8 +27,7 @@ namespace soldetec
 
         internal unsafe DisconnectCallback* getDisconnectCallback()
         {
-            DisconnectCallback* result = disconnectCallback;
-            return result;
+            return disconnectCallback;
         }
 
         /// <summary>

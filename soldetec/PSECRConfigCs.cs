@@ -187,8 +187,7 @@ namespace soldetec
         /// </summary>
         internal unsafe PSECRConfig* getConfig()
         {
-            PSECRConfig* result = config;
-            return result;
+            return config;
         }
         
     /// <summary>

@@ -156,8 +156,7 @@ namespace soldetec
 
         internal unsafe PSECRConnector* getPsEcrConnector()
         {
-            PSECRConnector* result = psEcrConnector;
-            return result;
+            return psEcrConnector;
         }
 
     /// <summary>

@@ -19,7 +19,7 @@ namespace soldetec
 
         private unsafe void Dtor()
         {
-            if ((IntPtr)pinger != IntPtr.Zero)
+            if (pinger != null)
             {
                 pinger->destroy(1u);
                 pinger = null;
@@ -34,7 +34,7 @@ namespace soldetec
         public unsafe int setDisconnectCallBack(DisconnectCallbackCs callback)
         {
             int returnValue;
-            if ((IntPtr)pinger != IntPtr.Zero)
+            if (pinger != null)
             {
                 int result = (pinger->setDisconnectCallBack(callback.getDisconnectCallback()));
                 // Keeps this wrapper alive until the native call has returned, so finalization
@@ -58,7 +58,7 @@ namespace soldetec
         public unsafe bool checkPingTime()
         {
             bool returnValue;
-            if ((IntPtr)pinger != IntPtr.Zero)
+            if (pinger != null)
             {
                 // True while the last ping is within the ping timeout; the last ping time is left
                 // as it is. With no native pinger the answer is false.
@@ -80,7 +80,7 @@ namespace soldetec
         /// </summary>
         public unsafe void updateLastPingTime(int time)
         {
-            if ((IntPtr)pinger != IntPtr.Zero)
+            if (pinger != null)
             {
                 pinger->updateLastPingTime();
             }
@@ -94,7 +94,7 @@ namespace soldetec
         public unsafe int getLastPingTime()
         {
             int returnValue;
-            if ((IntPtr)pinger != IntPtr.Zero)
+            if (pinger != null)
             {
                 int result = (pinger->getLastPingTime());
                 GC.KeepAlive(this);
@@ -111,7 +111,7 @@ namespace soldetec
 
         public unsafe void enablePing([MarshalAs(UnmanagedType.U1)] bool flag)
         {
-            if ((IntPtr)pinger != IntPtr.Zero)
+            if (pinger != null)
             {
                 pinger->enablePing(flag);
             }
@@ -122,7 +122,7 @@ namespace soldetec
         public unsafe bool getPingStatus()
         {
             bool returnValue;
-            if ((IntPtr)pinger != IntPtr.Zero)
+            if (pinger != null)
             {
                 bool result = (pinger->getPingStatus());
                 GC.KeepAlive(this);
@@ -144,7 +144,7 @@ namespace soldetec
         public unsafe bool getIsConnectedAny()
         {
             bool returnValue;
-            if ((IntPtr)pinger != IntPtr.Zero)
+            if (pinger != null)
             {
                 bool result = (pinger->getIsConnectedAny());
                 GC.KeepAlive(this);
@@ -164,7 +164,7 @@ namespace soldetec
         /// </summary>
         public unsafe void execute()
         {
-            if ((IntPtr)pinger != IntPtr.Zero)
+            if (pinger != null)
             {
                 pinger->ping();
             }
@@ -177,7 +177,7 @@ namespace soldetec
         public unsafe int getPingTimeout()
         {
             int returnValue;
-            if ((IntPtr)pinger != IntPtr.Zero)
+            if (pinger != null)
             {
                 int result = (pinger->getPingTimeout());
                 GC.KeepAlive(this);
@@ -194,7 +194,7 @@ namespace soldetec
 
         public unsafe void setPingTimeout(int timeout)
         {
-            if ((IntPtr)pinger != IntPtr.Zero)
+            if (pinger != null)
             {
                 pinger->setPingTimeout(timeout);
             }

@@ -14,7 +14,7 @@ namespace soldetec
 
             // With a zero request pointer the amount reads as 0 and the currency as 0, which a
             // caller cannot tell apart from real zeros.
-            if ((IntPtr)request != IntPtr.Zero)
+            if (request != null)
             {
                 long result = (((PreauthRequest*)request)->getAmount());
                 GC.KeepAlive(this);
@@ -34,7 +34,7 @@ namespace soldetec
         {
             uint returnValue;
 
-            if ((IntPtr)request != IntPtr.Zero)
+            if (request != null)
             {
                 uint result = (((PreauthRequest*)request)->getCurrency());
                 GC.KeepAlive(this);

@@ -35,14 +35,14 @@ namespace soldetec
                 // A null native receipt is returned as null, not as an empty string.
                 if (cont == null)
                 {
-                    result = (string)null;
+                    result = null;
                 }
                 else
                 {
                     GC.KeepAlive(this);
                     // Copies the native text into a managed string while this wrapper is kept
                     // alive.
-                    result = new string((sbyte*)cont);
+                    result = new string(cont);
                 }
                 s = result;
             }

@@ -33,14 +33,14 @@ namespace soldetec
                 string result;
                 if (cont == null)
                 {
-                    result = (string)null;
+                    result = null;
                 }
                 else
                 {
                     GC.KeepAlive(this);
                     // The native receipt bytes are copied here, so the returned string does not
                     // depend on native memory afterwards.
-                    result = new string((sbyte*)cont);
+                    result = new string(cont);
                 }
                 s = result;
             }

@@ -35,12 +35,12 @@ namespace soldetec
                 // receipt.
                 if (cont == null)
                 {
-                    result = (string)null;
+                    result = null;
                 }
                 else
                 {
                     GC.KeepAlive(this);
-                    result = new string((sbyte*)cont);
+                    result = new string(cont);
                 }
                 s = result;
             }

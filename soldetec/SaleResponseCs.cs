@@ -34,12 +34,12 @@ namespace soldetec
                 // Null native receipt becomes a null string, not an empty one.
                 if (cont == null)
                 {
-                    result = (string)null;
+                    result = null;
                 }
                 else
                 {
                     GC.KeepAlive(this);
-                    result = new string((sbyte*)cont);
+                    result = new string(cont);
                 }
                 s = result;
             }

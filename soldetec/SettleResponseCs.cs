@@ -17,12 +17,12 @@ namespace soldetec
                 string result;
                 if (cont == null)
                 {
-                    result = (string)null;
+                    result = null;
                 }
                 else
                 {
                     GC.KeepAlive(this);
-                    result = new string((sbyte*)cont);
+                    result = new string(cont);
                 }
                 s = result;
             }

@@ -26,10 +26,7 @@ namespace soldetec
         private void deleteTlvContainer()
         {
             if (tlvContainer != null) {
-                TLVContainer* container = tlvContainer;
-                if (container != null) {
-                    container->destroy(1u);
-                }
+                tlvContainer->destroy(1u);
                 tlvContainer = null;
             }
             // Keeps this wrapper reachable until the native call above has returned, so the
@@ -163,8 +160,7 @@ namespace soldetec
         /// reference to this object while it uses the pointer.
         /// </summary>
         internal unsafe TLVContainer* getTlvContainer() {
-            TLVContainer* result = tlvContainer;
-            return result;
+            return tlvContainer;
         }
         /// <summary>
         /// The native object is destroyed only on an explicit Dispose; a finalizer pass with

@@ -29,8 +29,7 @@ namespace soldetec
 
         internal unsafe TLVCallbackClient* getTlvCallbackClient()
         {
-            TLVCallbackClient* result = tlvCallbackClient;
-            return result;
+            return tlvCallbackClient;
         }
 
         /// <summary>
@@ -115,8 +114,7 @@ namespace soldetec
 
         internal unsafe TLVCallbackServer* getTlvCallbackServer()
         {
-            TLVCallbackServer* result = tlvCallbackServer;
-            return result;
+            return tlvCallbackServer;
         }
 
         internal unsafe void callOnError(int errCode)

@@ -170,8 +170,7 @@ namespace HardwareAccess.Services
             var result = _serialPort.ReadLine();
             _logger.LogDebug("Status:" + result);
 
-            var status = ProcessStatusJson(result);
-            return status;
+            return ProcessStatusJson(result);
           }
           catch (Exception ex)
           {

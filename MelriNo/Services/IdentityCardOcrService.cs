@@ -90,9 +90,7 @@ namespace MelriNo.Services
 
             var bytes = (byte[])converter.ConvertTo(bmp, typeof(byte[]));
 
-            var img = Pix.LoadFromMemory(bytes);
-
-            return img;
+            return Pix.LoadFromMemory(bytes);
         }
 
         private IdentityCardData parseText(string nameLine, string cnpLine)

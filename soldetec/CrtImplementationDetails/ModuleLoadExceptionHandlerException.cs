@@ -20,10 +20,7 @@ namespace CrtImplementationDetails
         /// </summary>
         protected ModuleLoadExceptionHandlerException(SerializationInfo info, StreamingContext context) : base(info, context)
         {
-            string s;
-            System.Type t = typeof(System.Exception);
-            s = "NestedException";
-            NestedException = (System.Exception)info.GetValue(s, t);
+            NestedException = (System.Exception)info.GetValue("NestedException", typeof(System.Exception));
             GC.KeepAlive(this);
         }
 
@@ -36,8 +33,7 @@ namespace CrtImplementationDetails
         {
             get
             {
-                System.Exception s = _nestedException;
-                return s;
+                return _nestedException;
             }
             set
             {
@@ -51,15 +47,9 @@ namespace CrtImplementationDetails
             string innerText = (InnerException != null) ? InnerException.ToString() : string.Empty;
             string nestedText = (NestedException != null) ? NestedException.ToString() : string.Empty;
 
-            object[] args = new object[4];
-            args[0] = GetType();
-            args[1] = Message ?? string.Empty;
-            args[2] = innerText ?? string.Empty;
-            args[3] = nestedText ?? string.Empty;
-
             // Arguments fill the format in order: type, message, primary exception, nested
             // exception.
-            string result = string.Format(formatString, args);
+            string result = string.Format(formatString, GetType(), Message ?? string.Empty, innerText ?? string.Empty, nestedText ?? string.Empty);
             GC.KeepAlive(this);
             return result;
         }

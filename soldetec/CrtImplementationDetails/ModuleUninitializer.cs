@@ -51,12 +51,10 @@ namespace CrtImplementationDetails
         [SecuritySafeCritical]
         private ModuleUninitializer()
         {
-            EventHandler eventHandler = null;
-            eventHandler = SingletonDomainUnload;
             // Subscribing to both DomainUnload and ProcessExit covers a domain unload as well as
             // process shutdown.
-            AppDomain.CurrentDomain.DomainUnload += eventHandler;
-            AppDomain.CurrentDomain.ProcessExit += eventHandler;
+            AppDomain.CurrentDomain.DomainUnload += SingletonDomainUnload;
+            AppDomain.CurrentDomain.ProcessExit += SingletonDomainUnload;
         }
 
         [SecurityCritical]
@@ -88,7 +86,7 @@ namespace CrtImplementationDetails
                 finally
                 {
                     // The enumerator is disposed only if it implements IDisposable.
-                    disposable = ((object)enumerator as IDisposable);
+                    disposable = enumerator as IDisposable;
                     if (disposable != null)
                     {
                         disposable.Dispose();
