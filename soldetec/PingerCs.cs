@@ -33,21 +33,18 @@ namespace soldetec
         /// </summary>
         public unsafe int setDisconnectCallBack(DisconnectCallbackCs callback)
         {
-            int returnValue;
             if (pinger != null)
             {
                 int result = (pinger->setDisconnectCallBack(callback.getDisconnectCallback()));
                 // Keeps this wrapper alive until the native call has returned, so finalization
                 // cannot release the pinger mid-call.
                 GC.KeepAlive(this);
-                returnValue = result;
-                return returnValue;
+                return result;
             }
             else
             {
                 GC.KeepAlive(this);
-                returnValue = -1;
-                return returnValue;
+                return -1;
             }
         }
 
@@ -57,21 +54,18 @@ namespace soldetec
         [return: MarshalAs(UnmanagedType.U1)]
         public unsafe bool checkPingTime()
         {
-            bool returnValue;
             if (pinger != null)
             {
                 // True while the last ping is within the ping timeout; the last ping time is left
                 // as it is. With no native pinger the answer is false.
                 bool result = (pinger->checkPingTime());
                 GC.KeepAlive(this);
-                returnValue = result;
-                return returnValue;
+                return result;
             }
             else
             {
                 GC.KeepAlive(this);
-                returnValue = false;
-                return returnValue;
+                return false;
             }
         }
 
@@ -93,19 +87,16 @@ namespace soldetec
         /// </summary>
         public unsafe int getLastPingTime()
         {
-            int returnValue;
             if (pinger != null)
             {
                 int result = (pinger->getLastPingTime());
                 GC.KeepAlive(this);
-                returnValue = result;
-                return returnValue;
+                return result;
             }
             else
             {
                 GC.KeepAlive(this);
-                returnValue = -1;
-                return returnValue;
+                return -1;
             }
         }
 
@@ -121,19 +112,16 @@ namespace soldetec
         [return: MarshalAs(UnmanagedType.U1)]
         public unsafe bool getPingStatus()
         {
-            bool returnValue;
             if (pinger != null)
             {
                 bool result = (pinger->getPingStatus());
                 GC.KeepAlive(this);
-                returnValue = result;
-                return returnValue;
+                return result;
             }
             else
             {
                 GC.KeepAlive(this);
-                returnValue = false;
-                return returnValue;
+                return false;
             }
         }
 
@@ -143,19 +131,16 @@ namespace soldetec
         [return: MarshalAs(UnmanagedType.U1)]
         public unsafe bool getIsConnectedAny()
         {
-            bool returnValue;
             if (pinger != null)
             {
                 bool result = (pinger->getIsConnectedAny());
                 GC.KeepAlive(this);
-                returnValue = result;
-                return returnValue;
+                return result;
             }
             else
             {
                 GC.KeepAlive(this);
-                returnValue = false;
-                return returnValue;
+                return false;
             }
         }
 
@@ -176,19 +161,16 @@ namespace soldetec
         /// </summary>
         public unsafe int getPingTimeout()
         {
-            int returnValue;
             if (pinger != null)
             {
                 int result = (pinger->getPingTimeout());
                 GC.KeepAlive(this);
-                returnValue = result;
-                return returnValue;
+                return result;
             }
             else
             {
                 GC.KeepAlive(this);
-                returnValue = -1;
-                return returnValue;
+                return -1;
             }
         }
 

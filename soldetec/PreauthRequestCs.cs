@@ -10,42 +10,34 @@ namespace soldetec
     {
         public unsafe long getAmount()
         {
-            long returnValue;
-
             // With a zero request pointer the amount reads as 0 and the currency as 0, which a
             // caller cannot tell apart from real zeros.
             if (request != null)
             {
                 long result = (((PreauthRequest*)request)->getAmount());
                 GC.KeepAlive(this);
-                returnValue = result;
-                return returnValue;
+                return result;
             }
             else
             {
                 GC.KeepAlive(this);
-                returnValue = 0L;
-                return returnValue;
+                return 0L;
             }
 
         }
 
         public unsafe uint getCurrency()
         {
-            uint returnValue;
-
             if (request != null)
             {
                 uint result = (((PreauthRequest*)request)->getCurrency());
                 GC.KeepAlive(this);
-                returnValue = result;
-                return returnValue;
+                return result;
             }
             else
             {
                 GC.KeepAlive(this);
-                returnValue = 0U;
-                return returnValue;
+                return 0U;
             }
         }
     }
